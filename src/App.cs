@@ -40,7 +40,8 @@ class Program
         // rethrown so the caller still sees them.
         try
         {
-            string url = $"https://stats.jartexnetwork.com/api/profile/{username}";
+            string baseUrl = Environment.GetEnvironmentVariable("STATS_API_URL") ?? "https://stats.jartexnetwork.com";
+            string url = $"{baseUrl}/api/profile/{username}";
             string jsonResponse = await _httpClient.GetStringAsync(url);
             JObject data = JObject.Parse(jsonResponse);
 

@@ -233,7 +233,8 @@ namespace MinecraftOverlayApp
         {
             try
             {
-                string url = $"https://stats.jartexnetwork.com/api/profile/{username}/leaderboard?type=bedwars&interval=TOTAL&mode=ALL_MODES";
+                string baseUrl = Environment.GetEnvironmentVariable("STATS_API_URL") ?? "https://stats.jartexnetwork.com";
+                string url = $"{baseUrl}/api/profile/{username}/leaderboard?type=bedwars&interval=TOTAL&mode=ALL_MODES";
                 string jsonResponse = await _httpClient.GetStringAsync(url);
                 JObject data = JObject.Parse(jsonResponse);
 
