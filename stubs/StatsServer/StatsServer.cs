@@ -47,7 +47,7 @@ public static class StatsServer
         string[] parts = context.Request.Url.AbsolutePath.Trim('/').Split('/');
         var player = parts.Length >= 3 && parts[0] == "api" && parts[1] == "profile" ? players[Uri.UnescapeDataString(parts[2])] as JObject : null;
         bool leaderboard = parts.Length == 4 && parts[3] == "leaderboard";
-        if (player == null || parts.Length > 4 || (parts.Length == 4 && !leaderboard))
+        if (player == null || parts.Length != (leaderboard ? 4 : 3))
         {
             context.Response.StatusCode = 404;
             context.Response.Close();
