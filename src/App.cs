@@ -123,25 +123,25 @@ public class StatsRetriever
 
         if (data["Kills"] != null && data["Kills"]["entries"] != null)
         {
-            var killsData = data["Kills"]?["entries"]?[0];
+            var killsData = data["Kills"]?["entries"]?.First;
             playerStats.Kills = killsData != null && killsData["value"] != null ? int.Parse(killsData["value"].ToString()) : 0;
         }
 
         if (data["Final kills"] != null && data["Final kills"]["entries"] != null)
         {
-            var finalKillsData = data["Final kills"]?["entries"]?[0];
+            var finalKillsData = data["Final kills"]?["entries"]?.First;
             playerStats.FinalKills = finalKillsData != null && finalKillsData["value"] != null ? int.Parse(finalKillsData["value"].ToString()) : 0;
         }
 
         if (data["Wins"] != null && data["Wins"]["entries"] != null)
         {
-            var winsData = data["Wins"]?["entries"]?[0];
+            var winsData = data["Wins"]?["entries"]?.First;
             playerStats.Wins = winsData != null && winsData["value"] != null ? int.Parse(winsData["value"].ToString()) : 0;
         }
 
         if (data["Deaths"] != null && data["Deaths"]["entries"] != null)
         {
-            var deathsData = data["Deaths"]?["entries"]?[0];
+            var deathsData = data["Deaths"]?["entries"]?.First;
             playerStats.Deaths = deathsData != null && deathsData["value"] != null ? int.Parse(deathsData["value"].ToString()) : 0;
         }
 

@@ -23,11 +23,23 @@ public class JobTests
         using (StartStub("{Fresh:{finalKills:12,finalDeaths:0,wins:0}, Veteran:{finalKills:4000,finalDeaths:1600,wins:2600}, Casual:{finalKills:45,finalDeaths:30,wins:20}}"))
         {
             Form form = StartOverlay(Chat + "? Veteran has joined the game!\n");
-            AppendToLog(Chat + "Join us at discord.com, Fresh\n" + Chat + "Click here, Fresh\n" +
+            // Slow's lookup goes to a socket that answers only once more lines are written; the
+            // game has rewritten the log shorter than the position read so far.
+            string stub = Environment.GetEnvironmentVariable("STATS_API_URL");
+            var held = new TcpListener(IPAddress.Loopback, 0);
+            held.Start();
+            Environment.SetEnvironmentVariable("STATS_API_URL", "http://" + held.LocalEndpoint);
+            File.WriteAllText(LogPath, Chat + "? Slow has joined the game!\n");
+            var lookup = held.AcceptSocketAsync();
+            Assert.True(lookup.Wait(10000), "Slow was not looked up");
+            Environment.SetEnvironmentVariable("STATS_API_URL", stub);
+            AppendToLog(Chat + "Join us at discord.com, Fresh\n" + Chat + "Click here, Fresh\n" + Chat + "Fresh: gg, wp\n" +
                         Chat + "? Fresh has joined the game!\n" + Chat + "? Casual has joined the game!\n" + Chat + "Veteran, Nobody\n");
+            lookup.Result.Close();
+            held.Stop();
 
             Label label = WaitForLabel(form, l => l.Text.Contains("Nobody"), 10);
-            Assert.Equal("Fresh - FKDR: 12.00, Wins: 0\n\nVeteran - FKDR: 2.50, Wins: 2600\n\nNobody is nicked!\n\n", label.Text);
+            Assert.Equal("Slow is nicked!\n\nFresh - FKDR: 12.00, Wins: 0\n\nVeteran - FKDR: 2.50, Wins: 2600\n\nNobody is nicked!\n\n", label.Text);
             Assert.Equal(System.Drawing.Color.Red, label.ForeColor);
         }
     }
@@ -40,6 +52,9 @@ public class JobTests
             Form form = StartOverlay("");
             AppendToLog(Chat + "? Veteran has joined the game!\n");
             WaitForLabel(form, l => l.Text != "", 10);
+            Thread.Sleep(5000);
+            AppendToLog(Chat + "? Veteran has joined the game!\n");
+            WaitForLabel(form, l => l.Text.Length > 40, 10);
             var shown = Stopwatch.StartNew();
 
             WaitForLabel(form, l => l.Text == "", 20);
@@ -50,7 +65,7 @@ public class JobTests
     [Theory]
     [InlineData("{testPlayer:{rankLevel:12,kills:340,deaths:120,finalKills:150,finalDeaths:40,wins:410}}",
                 "^Player Stats: \nFKDR: 1\\.3\nKills: 340\nFinal Kills: 150\nWins: 410\nDeaths: 120\nLevel: 12\n\n$")]
-    [InlineData("{testPlayer:{rankLevel:12,kills:5,deaths:0,finalKills:10,finalDeaths:0,wins:1}}", "\nFKDR: 0\\.0\n")]
+    [InlineData("{testPlayer:{rankLevel:12,finalKills:10,wins:1}}", "\nFKDR: 0\\.0\nKills: 0\nFinal Kills: 10\n")]
     [InlineData("{testPlayer:{rankLevel:0,kills:5,deaths:2,finalKills:10,finalDeaths:3,wins:1}}", "^Player is nicked\\.\n$")]
     [InlineData("{}", "^Error fetching stats for testPlayer: .+\nError: .+\n$")]
     public void ConsoleRoutineLogsTestPlayer(string players, string expectedLog)

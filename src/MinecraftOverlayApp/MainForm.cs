@@ -100,7 +100,9 @@ namespace MinecraftOverlayApp
                     {
                         // The stream is opened with FileShare.ReadWrite so the game can keep
                         // writing while it is read; only growth past the saved position triggers a
-                        // read.
+                        // read. A log rewritten shorter than that position is read from its start.
+                        if (fs.Length < _filePosition)
+                            _filePosition = 0;
                         if (fs.Length > _filePosition)
                         {
                             reader.BaseStream.Seek(_filePosition, SeekOrigin.Begin);
@@ -125,9 +127,9 @@ namespace MinecraftOverlayApp
                                     }
                                 }
 
-                                // Any remaining line containing a comma is treated as a player
-                                // list, so each comma-separated piece is looked up as a name.
-                                if (cleanedLine.Contains(","))
+                                // A line made only of comma-separated names is treated as a
+                                // player list, so each piece is looked up as a name.
+                                if (Regex.IsMatch(cleanedLine, @"^\w+(\s*,\s*\w+)+\s*$"))
                                 {
                                     string[] usernames = ExtractUsernamesFromCommaSeparatedList(cleanedLine);
                                     foreach (var username in usernames)
@@ -137,9 +139,9 @@ namespace MinecraftOverlayApp
                                 }
                             }
 
-                            // The position is taken from the stream length after the read, not
-                            // from what was parsed.
-                            _filePosition = fs.Length;
+                            // The position is where the read ended, so lines written during the
+                            // lookups are read on the next poll.
+                            _filePosition = fs.Position;
                         }
 
                         // Polls once per second; the loop ends only if an exception reaches the
@@ -234,7 +236,7 @@ namespace MinecraftOverlayApp
             try
             {
                 string baseUrl = Environment.GetEnvironmentVariable("STATS_API_URL") ?? "https://stats.jartexnetwork.com";
-                string url = $"{baseUrl}/api/profile/{username}/leaderboard?type=bedwars&interval=TOTAL&mode=ALL_MODES";
+                string url = $"{baseUrl}/api/profile/{Uri.EscapeDataString(username)}/leaderboard?type=bedwars&interval=TOTAL&mode=ALL_MODES";
                 string jsonResponse = await _httpClient.GetStringAsync(url);
                 JObject data = JObject.Parse(jsonResponse);
 
@@ -290,6 +292,7 @@ namespace MinecraftOverlayApp
                 _playerStatusLabel.Text = _currentPlayerDisplayText;
 
             }));
+            _timer.Stop();
             _timer.Start();
         }
 
@@ -301,6 +304,7 @@ namespace MinecraftOverlayApp
                 _playerStatusLabel.ForeColor = Color.White; // Regular players in white
                 _playerStatusLabel.Text = _currentPlayerDisplayText;
             }));
+            _timer.Stop();
             _timer.Start();
         }
 

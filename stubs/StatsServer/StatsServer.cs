@@ -77,5 +77,6 @@ public static class StatsServer
         context.Response.Close();
     }
 
-    static JObject Section(JToken value) => new JObject { ["entries"] = new JArray(new JObject { ["value"] = value ?? 0 }) };
+    // A stat missing from the players file gets no entries.
+    static JObject Section(JToken value) => new JObject { ["entries"] = value == null ? new JArray() : new JArray(new JObject { ["value"] = value }) };
 }
