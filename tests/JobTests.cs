@@ -23,7 +23,7 @@ public class JobTests
         using (StartStub("{Fresh:{finalKills:12,finalDeaths:0,wins:0}, Veteran:{finalKills:4000,finalDeaths:1600,wins:2600}, Casual:{finalKills:45,finalDeaths:30,wins:20}}"))
         {
             Form form = StartOverlay(Chat + "? Veteran has joined the game!\n");
-            // Slow's lookup goes to a socket that answers only once more lines are written; the
+            // Slow's lookup goes to a socket that is closed only after more lines are written; the
             // game has rewritten the log shorter than the position read so far.
             string stub = Environment.GetEnvironmentVariable("STATS_API_URL");
             var held = new TcpListener(IPAddress.Loopback, 0);
