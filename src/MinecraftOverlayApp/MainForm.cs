@@ -240,7 +240,7 @@ namespace MinecraftOverlayApp
                 string jsonResponse = await _httpClient.GetStringAsync(url);
                 JObject data = JObject.Parse(jsonResponse);
 
-                int kills = 0, deaths = 0, wins = 0;
+                int finalKills = 0, finalDeaths = 0, wins = 0;
 
                 var statsKeys = new[] { "Final kills", "Final deaths", "Wins" };
 
@@ -257,10 +257,10 @@ namespace MinecraftOverlayApp
                         switch (key)
                         {
                             case "Final kills":
-                                kills = value;
+                                finalKills = value;
                                 break;
                             case "Final deaths":
-                                deaths = value;
+                                finalDeaths = value;
                                 break;
                             case "Wins":
                                 wins = value;
@@ -271,7 +271,7 @@ namespace MinecraftOverlayApp
 
                 // With zero final deaths the FKDR equals the kill count, so 12 kills and 0 deaths
                 // give 12.0 and pass the 5.0 threshold.
-                double fkdr = deaths == 0 ? kills : (double)kills / deaths;
+                double fkdr = finalDeaths == 0 ? finalKills : (double)finalKills / finalDeaths;
                 return (fkdr, wins);
             }
             catch (Exception ex)
